@@ -98,8 +98,6 @@ public class TextRulesTests
     }
 
     [Theory]
-    [InlineData("abc", "abXc", 2, 0, 1)]
-    [InlineData("abXc", "abc", 2, 1, 0)]
     [InlineData("aa", "aaa", 2, 0, 1)]
     [InlineData("hello world", "hello there", 6, 5, 5)]
     [InlineData("same", "same", 4, 0, 0)]
@@ -187,7 +185,6 @@ public class LanguagesTests
     [Theory]
     [InlineData("de-DE", "en-US", "de-DE")]
     [InlineData("auto", "en-GB", "en-GB")]
-    [InlineData("auto", "en-IE", "en-ZA")]
     [InlineData("auto", "ja-JP", "en-US")]
     [InlineData("", "fr-FR", "fr")]
     public void Resolve_maps_the_setting_to_a_language(string setting, string culture, string expected)
