@@ -29,7 +29,7 @@ public sealed class Updater
         var manifest = await Http.GetFromJsonAsync<UpdateManifest>(ManifestUrl,
                            new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))
                        ?? throw new InvalidDataException("The update manifest is empty.");
-        if (!System.Version.TryParse(manifest.Version, out var offered))
+        if (!Version.TryParse(manifest.Version, out var offered))
             throw new InvalidDataException($"The update manifest's version \"{manifest.Version}\" is not a version.");
         return ThreeParts(offered) > Current ? manifest : null;
     }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows.Automation;
 using System.Windows.Automation.Text;
-using System.Windows.Threading;
 using Belsavel.Core;
 using Belsavel.Native;
 using Rectangle = System.Drawing.Rectangle;
@@ -27,7 +26,6 @@ public sealed class FieldWatcher : IDisposable
 
     private readonly CheckService _checker;
     private readonly AppSettings _settings;
-    private readonly Dispatcher _dispatcher;
     private readonly BlockingCollection<Action> _queue = new();
     private readonly SemaphoreSlim _applyGate = new(1, 1);
     private readonly AutomationFocusChangedEventHandler _focusHandler;
@@ -54,8 +52,6 @@ public sealed class FieldWatcher : IDisposable
     {
         _checker = checker;
         _settings = settings;
-        // Pasting goes through the clipboard, which only the UI thread may touch; it creates us.
-        _dispatcher = Dispatcher.CurrentDispatcher;
         _focusHandler = OnFocusChanged;
     }
 
@@ -64,8 +60,6 @@ public sealed class FieldWatcher : IDisposable
 
     /// <summary>A sentence for the tray balloon when a suggestion could not be applied.</summary>
     public event Action<string>? ApplyFailed;
-
-    public FieldSnapshot Current => _current;
 
     public bool Paused
     {
@@ -111,13 +105,6 @@ public sealed class FieldWatcher : IDisposable
     }, (false, null));
 
     public Task ApplyAsync(int issueId, string replacement) => ApplyAllAsync([(issueId, replacement)]);
-
-    public Task ApplyAllAsync(IReadOnlyList<(int IssueId, string Replacement)> edits)
-    {
-        if (!_dispatcher.CheckAccess())
-            return _dispatcher.InvokeAsync(() => ApplyOnUiAsync(edits)).Task.Unwrap();
-        return ApplyOnUiAsync(edits);
-    }
 
     public void Dispose()
     {
@@ -476,11 +463,15 @@ public sealed class FieldWatcher : IDisposable
 
     private sealed record ApplyPlan(int FieldId, string App, List<(Issue Issue, string Replacement)> Edits);
 
-    private async Task ApplyOnUiAsync(IReadOnlyList<(int IssueId, string Replacement)> edits)
+    /// <summary>
+    /// Called on the UI thread, which the awaits below return to: pasting goes through the
+    /// clipboard, which only the UI thread may touch.
+    /// </summary>
+    public async Task ApplyAllAsync(IReadOnlyList<(int IssueId, string Replacement)> edits)
     {
         // A second click while a paste is under way would interleave selections and pastes.
         await _applyGate.WaitAsync();
-        var app = Current.ProcessName;
+        var app = _current.ProcessName;
         try
         {
             var plan = await OnWorker(() => Resolve(edits), new ApplyPlan(0, app, []));

@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Belsavel.Core;
@@ -440,20 +439,6 @@ public sealed class OverlayController : IDisposable
             SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE);
 
     private static bool IsOver(IntPtr handle, Point point) =>
-        GetWindowRect(handle, out var r)
+        NativeMethods.GetWindowRect(handle, out var r)
         && point.X >= r.Left && point.X < r.Right && point.Y >= r.Top && point.Y < r.Bottom;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct RECT
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
-    }
-
-    // Physical pixels in this per-monitor-aware process, like the snapshot's rectangles.
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetWindowRect(IntPtr hWnd, out RECT rect);
 }
