@@ -235,9 +235,9 @@ public sealed class AppHost : IDisposable
 
         if (_settings.Engine == GrammarEngineMode.Local)
         {
-            // A running server is kept; only a missing URL triggers a start, so saving twice does
-            // not start two servers.
-            if (_checker.LocalServerUrl == null) StartLocalServerAsync();
+            // A running (or starting) server is kept, so saving twice does not start two servers;
+            // one stopped by a reinstall is started again.
+            if (!_local.IsRunning) StartLocalServerAsync();
         }
         else
         {

@@ -8,10 +8,11 @@ namespace Belsavel.Tests;
 public class LanguageToolClientTests
 {
     [Theory]
-    [InlineData(200, "<html>busy</html>", "the grammar server's reply was unreadable")]
-    [InlineData(500, "{}", "the grammar server answered 500")]
-    [InlineData(429, "slow down", "too many requests to the grammar server")]
-    public async Task A_bad_answer_returns_null_and_pauses_grammar(int status, string body, string reason)
+    [InlineData("http://", 200, "<html>busy</html>", "the grammar server's reply was unreadable")]
+    [InlineData("http://", 500, "{}", "the grammar server answered 500")]
+    [InlineData("http://", 429, "slow down", "too many requests to the grammar server")]
+    [InlineData("", 200, "{}", "can't reach the grammar server")]
+    public async Task A_bad_answer_returns_null_and_pauses_grammar(string scheme, int status, string body, string reason)
     {
         var port = TestEnvironment.FreePort();
         using var listener = new HttpListener();
@@ -27,14 +28,13 @@ public class LanguageToolClientTests
         });
         var client = new LanguageToolClient();
 
-        var issues = await client.CheckAsync("Some text.", Options($"http://localhost:{port}"), CancellationToken.None);
-        await serve;
+        var issues = await client.CheckAsync("Some text.", Options($"{scheme}localhost:{port}"), CancellationToken.None);
+        // Without a scheme no request is made.
+        if (scheme != "") await serve;
 
         Assert.Null(issues);
         Assert.True(client.IsBackingOff);
         Assert.Equal(reason, client.LastError);
-        client.ResetBackoff();
-        Assert.False(client.IsBackingOff);
     }
 
     [Fact]

@@ -80,9 +80,11 @@ public sealed class LanguageToolClient
         {
             throw;
         }
-        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or InvalidOperationException
+                                       or NotSupportedException)
         {
-            // A timeout arrives as OperationCanceledException without our token being cancelled.
+            // A timeout arrives as OperationCanceledException without our token being cancelled; an
+            // address without http:// ("localhost:8010") reads as an unknown scheme, NotSupportedException.
             Log.Warn($"LanguageTool at {options.BaseUrl} did not answer", ex);
             Fail(ex is OperationCanceledException ? "the grammar server timed out" : "can't reach the grammar server", rateLimited: false);
             return null;

@@ -14,7 +14,6 @@ public sealed class LruCache<TKey, TValue> where TKey : notnull
 
     public LruCache(int capacity)
     {
-        ArgumentOutOfRangeException.ThrowIfLessThan(capacity, 1);
         _capacity = capacity;
     }
 

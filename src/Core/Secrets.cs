@@ -25,9 +25,8 @@ public static class Secrets
             var data = ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser);
             return Encoding.UTF8.GetString(data);
         }
-        catch (Exception ex) when (ex is CryptographicException or FormatException or PlatformNotSupportedException)
+        catch (Exception ex) when (ex is CryptographicException or FormatException)
         {
-            Log.Warn("A saved key could not be decrypted", ex);
             return null;
         }
     }

@@ -26,8 +26,7 @@ public sealed class Updater
     /// <summary>The manifest when it offers a newer version than this build, else null.</summary>
     public async Task<UpdateManifest?> CheckAsync()
     {
-        var manifest = await Http.GetFromJsonAsync<UpdateManifest>(ManifestUrl,
-                           new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))
+        var manifest = await Http.GetFromJsonAsync<UpdateManifest>(ManifestUrl)
                        ?? throw new InvalidDataException("The update manifest is empty.");
         if (!Version.TryParse(manifest.Version, out var offered))
             throw new InvalidDataException($"The update manifest's version \"{manifest.Version}\" is not a version.");

@@ -38,13 +38,11 @@ public sealed class UserDictionary
 
     public bool Contains(string word)
     {
-        lock (_gate) return _words.Contains(word.Trim());
+        lock (_gate) return _words.Contains(word);
     }
 
     public void Add(string word)
     {
-        word = word.Trim();
-        if (word.Length == 0) return;
         lock (_gate)
         {
             if (_words.Add(word)) Save();

@@ -18,9 +18,6 @@ public sealed class FieldWatcher : IDisposable
 {
     private const int PollMs = 250;
     private const int MaxChars = 100_000;
-    // Reading a long document across processes on every tick costs more than it is worth, so such
-    // fields are read every fourth tick; their underlines still follow on every tick.
-    private const int LargeText = 20_000;
     // Locating takes a few cross-process calls per issue; past this many the rest stay unlocated.
     private const int MaxLocated = 200;
 
@@ -37,7 +34,6 @@ public sealed class FieldWatcher : IDisposable
 
     // Everything below is touched only on the worker thread.
     private bool _focusRegistered;
-    private bool _allowed;
     private Field? _field;
     private int _fieldId, _fieldCounter, _issueCounter, _checkVersion;
     private string? _text;
@@ -46,7 +42,6 @@ public sealed class FieldWatcher : IDisposable
     private long? _dueAt;
     private bool _checkRunning;
     private CancellationTokenSource? _checkCts;
-    private long _ticks;
 
     public FieldWatcher(CheckService checker, AppSettings settings)
     {
@@ -67,7 +62,8 @@ public sealed class FieldWatcher : IDisposable
         set
         {
             _paused = value;
-            Post(UpdateAllowed);
+            // Focus did not move meanwhile, so no focus event will come: the focused element is asked for.
+            Post(Refocus);
         }
     }
 
@@ -83,14 +79,13 @@ public sealed class FieldWatcher : IDisposable
     public void Reset() => Post(() =>
     {
         // The excluded apps or the on/off switch may have changed, so the focused element is
-        // judged again; the same field keeps its FieldId.
+        // judged again; the same field keeps its FieldId, and its issues until the new result
+        // replaces them with their ids kept.
         Refocus();
         if (_field == null) return;
         CancelCheck();
-        _issues = [];
         // No debounce: the user is waiting for the effect of what they just changed.
         _dueAt = Environment.TickCount64;
-        Step(readText: true);
     });
 
     public Task<(bool tracked, string? text)> GetFocusedStateAsync() => OnWorker<(bool tracked, string? text)>(() =>
@@ -128,7 +123,6 @@ public sealed class FieldWatcher : IDisposable
         }
         catch (Exception ex) { Log.Error("Could not follow keyboard focus; checking as you type is off", ex); }
 
-        _allowed = _settings.Enabled && !_paused;
         Safe(Refocus);
 
         var nextPoll = Environment.TickCount64 + PollMs;
@@ -138,7 +132,7 @@ public sealed class FieldWatcher : IDisposable
             if (now >= nextPoll)
             {
                 nextPoll = now + PollMs;
-                Safe(Tick);
+                Safe(Step);
             }
             Safe(CheckIfDue);
             // Wakes for the next poll, a due check or queued work, whichever comes first.
@@ -165,23 +159,6 @@ public sealed class FieldWatcher : IDisposable
         {
             if (Interlocked.Exchange(ref _pendingFocus, null) is { } element) Evaluate(element);
         });
-    }
-
-    private void Tick()
-    {
-        UpdateAllowed();
-        Step(readText: _text is not { Length: > LargeText } || ++_ticks % 4 == 0);
-    }
-
-    private void UpdateAllowed()
-    {
-        var allowed = _settings.Enabled && !_paused;
-        if (allowed == _allowed) return;
-        _allowed = allowed;
-        Log.Debug(allowed ? "Checking as you type resumed" : "Checking as you type paused or turned off");
-        // Focus did not move meanwhile, so no focus event will come: the focused element is asked for.
-        if (allowed) Refocus();
-        else StopTracking();
     }
 
     // -- Tracking -----------------------------------------------------------
@@ -211,7 +188,7 @@ public sealed class FieldWatcher : IDisposable
         _fieldId = ++_fieldCounter;
         _text = null;
         _issues = [];
-        Step(readText: true);
+        Step();
     }
 
     private Field? Inspect(AutomationElement? element)
@@ -272,10 +249,10 @@ public sealed class FieldWatcher : IDisposable
         StopTracking();
     }
 
-    /// <summary>Reads the text (optionally), moves the underlines and publishes what changed.</summary>
-    private void Step(bool readText)
+    /// <summary>Reads the text, moves the underlines and publishes what changed.</summary>
+    private void Step()
     {
-        if (_field == null || (readText && !PollText())) return;
+        if (!PollText()) return;
         Relocate();
         Publish();
     }
@@ -506,7 +483,7 @@ public sealed class FieldWatcher : IDisposable
         {
             _applyGate.Release();
             // The poll would notice the edit within a tick; stepping now moves the underlines at once.
-            Post(() => Step(readText: true));
+            Post(Step);
         }
     }
 

@@ -14,7 +14,7 @@ namespace Belsavel.Monitor;
 /// <summary>
 /// Shows the watcher's snapshots on screen: underlines over the field, the badge in its corner and
 /// the suggestion card, and turns the card's buttons into watcher and engine calls. Everything
-/// here runs on the UI thread; the only thing touched from the watcher's thread is _pending.
+/// here runs on the UI thread.
 /// </summary>
 public sealed class OverlayController : IDisposable
 {
@@ -40,8 +40,6 @@ public sealed class OverlayController : IDisposable
     private readonly DispatcherTimer _timer;
 
     private FieldSnapshot _snapshot = FieldSnapshot.Inactive;
-    // Written by the watcher's thread, taken by the UI thread; non-null while a pass is queued.
-    private FieldSnapshot? _pending;
     private bool _disposed;
     private bool _badgeShown;
     private bool _badgeClosed;
@@ -126,18 +124,8 @@ public sealed class OverlayController : IDisposable
 
     // -- Snapshots -----------------------------------------------------------
 
-    private void OnSnapshotChanged(FieldSnapshot snapshot)
-    {
-        // Only the newest snapshot matters, so a burst while the UI thread is busy costs one pass.
-        if (Interlocked.Exchange(ref _pending, snapshot) is null)
-            _dispatcher.BeginInvoke(TakePending);
-    }
-
-    private void TakePending()
-    {
-        var snapshot = Interlocked.Exchange(ref _pending, null);
-        if (snapshot is not null && !_disposed) Present(snapshot);
-    }
+    private void OnSnapshotChanged(FieldSnapshot snapshot) =>
+        _dispatcher.BeginInvoke(() => { if (!_disposed) Present(snapshot); });
 
     private void Present(FieldSnapshot snapshot)
     {
@@ -347,8 +335,7 @@ public sealed class OverlayController : IDisposable
     private async void OnApply(int issueId, string replacement)
     {
         HideCard();
-        try { await _watcher.ApplyAsync(issueId, replacement); }
-        catch (Exception ex) { Log.Warn("Applying a suggestion failed", ex); }
+        await _watcher.ApplyAsync(issueId, replacement);
     }
 
     private async void OnAcceptAll()
@@ -358,13 +345,11 @@ public sealed class OverlayController : IDisposable
         // even if two issues were equal by value.
         var edits = AcceptAllPlan.Pick(snapshot.Issues.Select(i => i.Issue))
             .Select(picked => snapshot.Issues.First(i => ReferenceEquals(i.Issue, picked)))
-            .OrderByDescending(i => i.Issue.Offset)
             .Select(i => (IssueId: i.Id, Replacement: i.Issue.Replacements[0]))
             .ToList();
         HideCard();
         if (edits.Count == 0) return;
-        try { await _watcher.ApplyAllAsync(edits); }
-        catch (Exception ex) { Log.Warn("Accepting all suggestions failed", ex); }
+        await _watcher.ApplyAllAsync(edits);
     }
 
     private void OnIgnore(int issueId)

@@ -16,14 +16,13 @@ internal static class DarkChrome
     private static readonly Color DimText = Color.FromArgb(150, 150, 150);
 
     // DWMWA_USE_IMMERSIVE_DARK_MODE is 20 from Windows 10 20H1; earlier builds used 19.
-    private const int DarkModeAttribute = 20;
+    private const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
     private const int DarkModeAttributeBefore20H1 = 19;
 
     public static void Style(ContextMenuStrip menu)
     {
         menu.Renderer = new DarkRenderer();
         menu.BackColor = Back;
-        menu.ForeColor = Text;
     }
 
     /// <summary>Asks DWM for the dark title bar; EnsureHandle lets it run from a constructor.</summary>
@@ -31,30 +30,18 @@ internal static class DarkChrome
     {
         var handle = new WindowInteropHelper(window).EnsureHandle();
         var on = 1;
-        try
-        {
-            if (NativeMethods.DwmSetWindowAttribute(handle, DarkModeAttribute, ref on, sizeof(int)) != 0)
-                NativeMethods.DwmSetWindowAttribute(handle, DarkModeAttributeBefore20H1, ref on, sizeof(int));
-        }
-        catch (DllNotFoundException)
-        {
-            // No DWM: the title bar stays light.
-        }
+        if (NativeMethods.DwmSetWindowAttribute(handle, DWMWA_USE_IMMERSIVE_DARK_MODE, ref on, sizeof(int)) != 0)
+            NativeMethods.DwmSetWindowAttribute(handle, DarkModeAttributeBefore20H1, ref on, sizeof(int));
     }
 
     private sealed class DarkRenderer() : ToolStripProfessionalRenderer(new DarkColors())
     {
         protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)
         {
-            // The disabled status line would otherwise be drawn in the light theme's grey.
-            e.TextColor = e.Item.Enabled ? Text : DimText;
+            // The disabled status line would otherwise be drawn in the light theme's grey. A menu
+            // item's shortcut comes in a second pass with its own text, and is drawn dim.
+            e.TextColor = e.Item.Enabled && e.Text == e.Item.Text ? Text : DimText;
             base.OnRenderItemText(e);
-        }
-
-        protected override void OnRenderArrow(ToolStripArrowRenderEventArgs e)
-        {
-            e.ArrowColor = Text;
-            base.OnRenderArrow(e);
         }
 
         protected override void OnRenderItemCheck(ToolStripItemImageRenderEventArgs e)
@@ -84,7 +71,5 @@ internal static class DarkChrome
         public override Color ImageMarginGradientEnd => Back;
         public override Color SeparatorDark => Border;
         public override Color SeparatorLight => Border;
-        public override Color CheckBackground => Hover;
-        public override Color CheckSelectedBackground => Hover;
     }
 }

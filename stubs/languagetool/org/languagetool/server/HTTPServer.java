@@ -37,7 +37,7 @@ public final class HTTPServer {
     int port = 8081;
     for (int i = 0; i + 1 < args.length; i++) {
       // The real server accepts many more options (--allow-origin, --config, ...); ignore them.
-      if (args[i].equals("--port") || args[i].equals("-p")) port = Integer.parseInt(args[++i]);
+      if (args[i].equals("--port")) port = Integer.parseInt(args[++i]);
     }
     HttpServer server = HttpServer.create(new InetSocketAddress(InetAddress.getLoopbackAddress(), port), 0);
     server.createContext("/", HTTPServer::handle);
@@ -59,10 +59,8 @@ public final class HTTPServer {
         }
         send(ex, 200, "application/json", sb.append(']').toString());
       } else if (path.equals("/v2/check")) {
-        // The real server also answers GET, which is handy with a browser.
-        if (!method.equals("POST") && !method.equals("GET")) { send(ex, 405, "text/plain", "Method not allowed"); return; }
-        Map<String, String> p = parseForm(ex.getRequestURI().getRawQuery());
-        p.putAll(parseForm(new String(ex.getRequestBody().readAllBytes(), StandardCharsets.UTF_8)));
+        if (!method.equals("POST")) { send(ex, 405, "text/plain", "Method not allowed"); return; }
+        Map<String, String> p = parseForm(new String(ex.getRequestBody().readAllBytes(), StandardCharsets.UTF_8));
         if (p.get("text") == null) { send(ex, 400, "text/plain", "Error: Missing 'text' parameter"); return; }
         send(ex, 200, "application/json", check(p));
       } else {
@@ -96,14 +94,14 @@ public final class HTTPServer {
   // ---- checking ---------------------------------------------------------------------------
 
   private record Token(int start, int end, String text) { }
-  private record Rule(String id, String description, String issueType, String catId, String catName) { }
+  private record Rule(String id, String issueType, String catId) { }
   private record Match(Rule rule, int offset, int length, String message, List<String> replacements) { }
 
-  private static final Rule SPELLING = new Rule("MORFOLOGIK_RULE_EN_US", "Possible spelling mistake", "misspelling", "TYPOS", "Possible Typo");
-  private static final Rule REPEAT = new Rule("ENGLISH_WORD_REPEAT_RULE", "Word repetition (e.g. 'will will')", "duplication", "MISC", "Miscellaneous");
-  private static final Rule A_AN = new Rule("EN_A_VS_AN", "Use of 'a' vs. 'an'", "grammar", "GRAMMAR", "Grammar");
-  private static final Rule UPPER = new Rule("UPPERCASE_SENTENCE_START", "Checks that a sentence starts with an uppercase letter", "typographical", "CASING", "Capitalization");
-  private static final Rule VERY = new Rule("EN_VERY_WEAK", "Weak adverb 'very'", "style", "STYLE", "Style");
+  private static final Rule SPELLING = new Rule("MORFOLOGIK_RULE_EN_US", "misspelling", "TYPOS");
+  private static final Rule REPEAT = new Rule("ENGLISH_WORD_REPEAT_RULE", "duplication", "MISC");
+  private static final Rule A_AN = new Rule("EN_A_VS_AN", "grammar", "GRAMMAR");
+  private static final Rule UPPER = new Rule("UPPERCASE_SENTENCE_START", "typographical", "CASING");
+  private static final Rule VERY = new Rule("EN_VERY_WEAK", "style", "STYLE");
 
   private static String check(Map<String, String> p) {
     String text = p.get("text"), lang = p.getOrDefault("language", "auto");
@@ -153,7 +151,7 @@ public final class HTTPServer {
       if (!overlapsTypo) matches.add(m);
     }
     matches.sort(Comparator.comparingInt(Match::offset).thenComparing(m -> m.rule.id));
-    return toJson(text, lang, matches);
+    return toJson(matches);
   }
 
   /** Runs of letters/digits, with apostrophes allowed between letters (don't, cat's). */
@@ -241,42 +239,19 @@ public final class HTTPServer {
 
   // ---- JSON -------------------------------------------------------------------------------
 
-  private static String toJson(String text, String lang, List<Match> matches) {
-    String[] language = languageName(lang);
-    StringBuilder sb = new StringBuilder();
-    sb.append("{\"software\":{\"name\":\"LanguageTool\",\"version\":\"stand-in\",\"buildDate\":null,")
-      .append("\"apiVersion\":1,\"premium\":false,\"status\":\"\"},\"warnings\":{\"incompleteResults\":false},")
-      .append("\"language\":{\"name\":").append(q(language[0])).append(",\"code\":").append(q(language[1]))
-      .append(",\"detectedLanguage\":{\"name\":").append(q(language[0])).append(",\"code\":").append(q(language[1]))
-      .append(",\"confidence\":1.0}},\"matches\":[");
-    List<Integer> starts = sentenceStarts(text);
+  private static String toJson(List<Match> matches) {
+    StringBuilder sb = new StringBuilder("{\"matches\":[");
     for (int k = 0; k < matches.size(); k++) {
       Match m = matches.get(k);
       if (k > 0) sb.append(',');
-      sb.append("{\"message\":").append(q(m.message)).append(",\"shortMessage\":\"\",\"replacements\":[");
+      sb.append("{\"message\":").append(q(m.message)).append(",\"replacements\":[");
       for (int r = 0; r < m.replacements.size(); r++)
         sb.append(r > 0 ? "," : "").append("{\"value\":").append(q(m.replacements.get(r))).append('}');
-      // Context window of ~40 chars each side, never splitting a surrogate pair.
-      int cs = Math.max(0, m.offset - 40), ce = Math.min(text.length(), m.offset + m.length + 40);
-      if (cs > 0 && Character.isLowSurrogate(text.charAt(cs))) cs--;
-      if (ce < text.length() && Character.isLowSurrogate(text.charAt(ce))) ce++;
-      int ss = 0, se = text.length();
-      for (int s : starts) { if (s <= m.offset) ss = s; else { se = s; break; } }
       sb.append("],\"offset\":").append(m.offset).append(",\"length\":").append(m.length)
-        .append(",\"context\":{\"text\":").append(q(text.substring(cs, ce))).append(",\"offset\":").append(m.offset - cs)
-        .append(",\"length\":").append(m.length).append("},\"sentence\":").append(q(text.substring(ss, se).strip()))
-        .append(",\"rule\":{\"id\":").append(q(m.rule.id)).append(",\"description\":").append(q(m.rule.description))
-        .append(",\"issueType\":").append(q(m.rule.issueType)).append(",\"category\":{\"id\":").append(q(m.rule.catId))
-        .append(",\"name\":").append(q(m.rule.catName)).append("}}}");
+        .append(",\"rule\":{\"id\":").append(q(m.rule.id)).append(",\"issueType\":").append(q(m.rule.issueType))
+        .append(",\"category\":{\"id\":").append(q(m.rule.catId)).append("}}}");
     }
     return sb.append("]}").toString();
-  }
-
-  /** Display name and code for the response; "auto" answers as US English, the only language we check. */
-  private static String[] languageName(String lang) {
-    if (lang.equals("auto")) return new String[] {"English (US)", "en-US"};
-    for (String[] l : LANGUAGES) if (l[2].equalsIgnoreCase(lang)) return new String[] {l[0], l[2]};
-    return new String[] {lang, lang};
   }
 
   /** Quoted JSON string. */
