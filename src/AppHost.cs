@@ -33,6 +33,7 @@ public sealed class AppHost : IDisposable
     private TrayIcon? _tray;
     private SettingsWindow? _settingsWindow;
     private ProofreadWindow? _proofreadWindow;
+    private bool _capturing;
     private bool _hotkeyOk;
 
     public AppHost(Dispatcher dispatcher)
@@ -288,6 +289,9 @@ public sealed class AppHost : IDisposable
             _proofreadWindow.Activate();
             return;
         }
+        // A second hotkey press or badge click while the first is still copying from the app would
+        // start an overlapping capture and a second window.
+        if (_capturing) return;
 
         // Read before any await or window opens, so it is still the app the user was typing in.
         var foreground = NativeMethods.GetForegroundWindow();
@@ -299,29 +303,34 @@ public sealed class AppHost : IDisposable
         string? appName = null;
         if (hasForeground)
         {
-            appName = ProcessName((int)foregroundPid);
+            _capturing = true;
+            try
+            {
+                appName = ProcessName((int)foregroundPid);
 
-            // 1) Ask the watcher whether the focused field is tracked, and for its text.
-            var (tracked, focusedText) = _watcher != null
-                ? await _watcher.GetFocusedStateAsync()
-                : (false, (string?)null);
+                // 1) Ask the watcher whether the focused field is tracked, and for its text.
+                var (tracked, focusedText) = _watcher != null
+                    ? await _watcher.GetFocusedStateAsync()
+                    : (false, (string?)null);
 
-            // 2) Copy the current selection, unless the tracked field is empty.
-            var backup = ClipboardHelper.Backup();
-            string? copied = null;
-            // Copying from a tracked field known to be empty is skipped, since it would only
-            // return stale clipboard content.
-            if (!tracked || focusedText != "")
-                copied = await ClipboardHelper.CopyFromForegroundAsync(selectAllFirst: false);
+                // 2) Copy the current selection, unless the tracked field is empty.
+                var backup = ClipboardHelper.Backup();
+                string? copied = null;
+                // Copying from a tracked field known to be empty is skipped, since it would only
+                // return stale clipboard content.
+                if (!tracked || focusedText != "")
+                    copied = await ClipboardHelper.CopyFromForegroundAsync(selectAllFirst: false);
 
-            // 3) Nothing selected in a tracked field: select all, then copy.
-            if (string.IsNullOrEmpty(copied) && tracked)
-                copied = await ClipboardHelper.CopyFromForegroundAsync(selectAllFirst: true);
+                // 3) Nothing selected in a tracked field: select all, then copy.
+                if (string.IsNullOrEmpty(copied) && tracked)
+                    copied = await ClipboardHelper.CopyFromForegroundAsync(selectAllFirst: true);
 
-            // 4) Put the user's clipboard back.
-            ClipboardHelper.Restore(backup);
-            initialText = copied ?? "";
-            Log.Info($"Proofread opened from {appName}: {initialText.Length} chars (field tracked: {tracked})");
+                // 4) Put the user's clipboard back.
+                ClipboardHelper.Restore(backup);
+                initialText = copied ?? "";
+                Log.Info($"Proofread opened from {appName}: {initialText.Length} chars (field tracked: {tracked})");
+            }
+            finally { _capturing = false; }
         }
 
         _proofreadWindow = new ProofreadWindow(_checker, _ai, initialText,

@@ -12,6 +12,7 @@ internal sealed class HotkeyManager : IDisposable
 {
 	private const uint MOD_ALT = 0x0001, MOD_CONTROL = 0x0002, MOD_SHIFT = 0x0004, MOD_WIN = 0x0008;
 	private const uint MOD_NOREPEAT = 0x4000;
+	private const uint VK_F1 = 0x70, VK_F24 = 0x87;
 	private const int WM_HOTKEY = 0x0312;
 
 	private readonly HwndSource _source;
@@ -72,8 +73,9 @@ internal sealed class HotkeyManager : IDisposable
 				return false;
 			vk = (uint)KeyInterop.VirtualKeyFromKey(key);
 		}
-		// Modifier-only or key-only gestures are rejected, so "F9" by itself returns false.
-		return modifiers != 0 && vk != 0;
+		// Modifier-only gestures are rejected, and so is a key alone unless it is a function key:
+		// "F9" by itself is fine, a bare letter would swallow the user's typing.
+		return vk != 0 && (modifiers != 0 || vk is >= VK_F1 and <= VK_F24);
 	}
 
 	private nint WndProc(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)

@@ -160,6 +160,10 @@ internal static class NativeMethods
 	public static extern bool UpdateLayeredWindow(IntPtr hwnd, IntPtr hdcDst, ref POINT pptDst, ref SIZE psize,
 		IntPtr hdcSrc, ref POINT pptSrc, int crKey, ref BLENDFUNCTION pblend, int flags);
 
+	[DllImport("user32.dll")]
+	[return: MarshalAs(UnmanagedType.Bool)]
+	public static extern bool DestroyIcon(IntPtr hIcon);
+
 	// ---- Input ----
 
 	[DllImport("user32.dll")]

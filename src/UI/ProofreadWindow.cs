@@ -100,12 +100,15 @@ public partial class ProofreadWindow : Window
 
         try
         {
+            var done = false;
             var result = await _checker.CheckAsync(text, provisional =>
             {
-                // Rule results land first while the grammar model is still coming in.
-                Dispatcher.BeginInvoke(() => ShowResult(text, provisional, final: false));
+                // Rule results land first while the grammar model is still coming in; one posted
+                // after the final result is dropped, so it does not replace the final issues.
+                Dispatcher.BeginInvoke(() => { if (!done) ShowResult(text, provisional, final: false); });
             }, cts.Token);
 
+            done = true;
             ShowResult(text, result, final: true);
         }
         catch (OperationCanceledException)
@@ -121,9 +124,9 @@ public partial class ProofreadWindow : Window
 
     private void ShowResult(string text, CheckResult result, bool final)
     {
-        // A provisional result posted through BeginInvoke can arrive after the final one or after
-        // an edit; comparing against the live text drops stale results instead of painting issues
-        // at offsets that no longer fit.
+        // A provisional result posted through BeginInvoke can arrive after an edit; comparing
+        // against the live text drops stale results instead of painting issues at offsets that no
+        // longer fit.
         if (Editor.Text != text) return; // the text moved on while this was checking
         _shownText = text;
         _issues = result.Issues.ToList();
@@ -296,16 +299,16 @@ public partial class ProofreadWindow : Window
             RewriteText.Text is string result)
         {
             var current = Editor.Text;
-            // If the selected passage was edited in the meantime, the whole editor text is
-            // replaced with the result rather than splicing it into the wrong place.
+            // If the selected passage was edited in the meantime, nothing is replaced, rather than
+            // splicing the result into the wrong place or over the rest of the text.
             if (wasSelection && start + length <= current.Length && current.Substring(start, length) == original)
             {
                 Editor.Select(start, length);
                 Editor.SelectedText = result;
             }
-            else
+            else if (!wasSelection)
             {
-                Editor.Text = result;     // the whole text was rewritten, or the selection no longer matches
+                Editor.Text = result;     // the whole text was rewritten
             }
         }
         OnDiscardRewrite(sender, e);

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using Belsavel.Native;
 
 namespace Belsavel.UI;
 
@@ -99,7 +100,7 @@ internal sealed class TrayIcon : IDisposable
 		g.DrawImage(source32, new Rectangle(Point.Empty, size), 0, 0, source32.Width, source32.Height,
 			GraphicsUnit.Pixel, shadow);
 		// The returned Icon wraps an HICON made from the bitmap, so it stays valid after the
-		// bitmap is disposed.
+		// bitmap is disposed; the Icon does not own it, so Dispose destroys it.
 		return Icon.FromHandle(bitmap.GetHicon());
 	}
 
@@ -109,5 +110,8 @@ internal sealed class TrayIcon : IDisposable
 		// until the mouse passes over it.
 		_icon.Visible = false;
 		_icon.Dispose();
+		_normalIcon.Dispose();
+		NativeMethods.DestroyIcon(_pausedIcon.Handle);
+		_pausedIcon.Dispose();
 	}
 }
