@@ -295,9 +295,8 @@ public sealed class CheckService
 
     private static string GrammarKey(LanguageToolOptions o, string paragraph)
     {
-        // Disabled rules are not in the key, which is why DisableRule clears this cache. A null
-        // Picky counts as 0.
-        return $"{o.BaseUrl}\u001f{o.Language}\u001f{(o.Picky == true ? 1 : 0)}\u001f{paragraph}";
+        // Disabled rules are not in the key, which is why DisableRule clears this cache.
+        return $"{o.BaseUrl}\u001f{o.Language}\u001f{(o.Picky ? 1 : 0)}\u001f{paragraph}";
     }
 
     // ---- mutations used by the UI ----
@@ -322,7 +321,7 @@ public sealed class CheckService
         // A new list is assigned rather than adding to the old one, so a list a running check
         // already holds does not change under it.
         _settings.DisabledRules = new List<string>(_settings.DisabledRules) { ruleId };
-        SettingsStore.Save(_settings, null);
+        SettingsStore.Save(_settings);
         _grammarCache.Clear();
     }
 
