@@ -95,10 +95,10 @@ internal sealed class TrayIcon : IDisposable
 			new float[] { 0, 0, 0, 0.8f, 0 },
 			new float[] { 0, 0, 0, 0, 1 },
 		});
-		using var shadow = new System.Drawing.Imaging.ImageAttributes();
-		shadow.SetColorMatrix(grey);
+		using var attributes = new System.Drawing.Imaging.ImageAttributes();
+		attributes.SetColorMatrix(grey);
 		g.DrawImage(source32, new Rectangle(Point.Empty, size), 0, 0, source32.Width, source32.Height,
-			GraphicsUnit.Pixel, shadow);
+			GraphicsUnit.Pixel, attributes);
 		// The returned Icon wraps an HICON made from the bitmap, so it stays valid after the
 		// bitmap is disposed; the Icon does not own it, so Dispose destroys it.
 		return Icon.FromHandle(bitmap.GetHicon());
