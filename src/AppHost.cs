@@ -162,7 +162,7 @@ public sealed class AppHost : IDisposable
     {
         _applyTimer.Stop();
         // The downloaded file may have been removed since; with nothing to run, the app stays up.
-        if (_pendingUpdate == null || !System.IO.File.Exists(_pendingUpdate)) return;
+        if (_pendingUpdate == null || !File.Exists(_pendingUpdate)) return;
         try
         {
             Updater.Apply(_pendingUpdate);   // this process exits after the helper is spawned

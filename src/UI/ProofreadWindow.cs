@@ -32,7 +32,7 @@ public partial class ProofreadWindow : Window
     private string _shownText = "";
     private int _nextId;
 
-    public ProofreadWindow(CheckService checker, AiRewriter ai, string text, nint sourceWindow, string sourceApp)
+    public ProofreadWindow(CheckService checker, AiRewriter ai, string text, nint sourceWindow, string? sourceApp)
     {
         InitializeComponent();
         DarkChrome.UseDarkTitleBar(this);
@@ -200,7 +200,7 @@ public partial class ProofreadWindow : Window
         // so every issue handed to Apply is assumed to have at least one replacement; Apply then
         // re-checks each span against the current text and skips any that no longer match.
         foreach (var issue in _issues.Where(available.Contains).OrderByDescending(i => i.Offset).ToList())
-            Apply(issue, issue.Replacements![0]);
+            Apply(issue, issue.Replacements[0]);
     }
 
     private void OnIssueAction(object sender, RoutedEventArgs e)

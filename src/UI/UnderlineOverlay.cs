@@ -135,7 +135,7 @@ internal sealed class UnderlineOverlay : NativeWindow, IDisposable
 						g.FillRectangle(fill, local);
 					}
 
-					DrawUnderline(g, local, color, issue.Issue.Kind == Core.IssueKind.Spelling, scale);
+					DrawUnderline(g, local, color, issue.Issue.Kind == IssueKind.Spelling, scale);
 				}
 			}
 		}
