@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace Belsavel.Core;
 
-/// <summary>Reads and writes AppSettings as JSON, by default at AppPaths.SettingsFile.</summary>
+/// <summary>Reads and writes AppSettings as JSON at AppPaths.SettingsFile.</summary>
 public static class SettingsStore
 {
     private static readonly JsonSerializerOptions Options = new()
@@ -38,9 +38,9 @@ public static class SettingsStore
     /// Writes a temp file and moves it over the old one, so a crash mid-write never leaves half a
     /// file behind.
     /// </summary>
-    public static void Save(AppSettings settings, string? path = null)
+    public static void Save(AppSettings settings)
     {
-        path ??= AppPaths.SettingsFile;
+        var path = AppPaths.SettingsFile;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
